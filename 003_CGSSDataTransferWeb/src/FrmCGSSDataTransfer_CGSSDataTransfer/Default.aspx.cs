@@ -196,7 +196,7 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
             var pSearch = new Dictionary<string, string>();
             var resultSearch = new Dictionary<string, string>();
             pnlSearch.GetControlsValue(pSearch);
-            foreach (var item in pSearch) resultSearch.Add(item.Key, shareFunction01.fun01.CleanInput(item.Value));
+            foreach (var item in pSearch) resultSearch.Add(item.Key, new CGSSDataTransferDAT01().CleanInput(item.Value));
             return resultSearch;
         }
         public void SetSearchValue(Dictionary<string, string> Search)
