@@ -1,12 +1,20 @@
 #!/usr/bin/env bash
-# The program's commands: bash run.sh test | start | schedule YEAR | stop
+# The program's commands:
+#   bash run.sh test    install what is missing, build, start the services, run the tests, stop the services
+#   bash run.sh start   install what is missing, build, start the services and keep them running
+#   bash run.sh stop    stop the services that run.sh started
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+TOP=$PWD
+RUN=$TOP/run
+SQL_PORT=14330
+PG="Host=/var/run/postgresql;Username=root;Database=cgss"
 
 setup() {
   local missing=()
   command -v mono >/dev/null || missing+=(mono-complete)
+  command -v pg_ctlcluster >/dev/null || missing+=(postgresql)
   if [ ${#missing[@]} -gt 0 ]; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${missing[@]}"
@@ -17,10 +25,49 @@ build() {
   dotnet build CGSSDataTransfer.sln -nologo -v q
 }
 
+wait_port() {
+  for _ in $(seq 120); do
+    (echo >"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+    sleep 0.5
+  done
+  echo "nothing answers on port $1; see $RUN/*.log" >&2
+  return 1
+}
+
+# background NAME COMMAND...: runs a service, its output in run/NAME.log, its pid in run/NAME.pid
+background() {
+  local name=$1; shift
+  "$@" >"$RUN/$name.log" 2>&1 &
+  echo $! >"$RUN/$name.pid"
+}
+
+stop() {
+  for pid in "$RUN"/*.pid; do
+    [ -e "$pid" ] && { kill "$(cat "$pid")" 2>/dev/null || true; rm -f "$pid"; }
+  done
+  return 0
+}
+
+services() {
+  stop
+  mkdir -p "$RUN"
+  pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
+  su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = 'root'\"" | grep -q 1 || su postgres -c "createuser -s root"
+  background sqlserver dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll $SQL_PORT "$PG" \
+    001_CGSSDataTransferDAT/sql/CGSSDataTransfer.sql stubs/SampleData.sql
+  wait_port $SQL_PORT
+}
+
 case "${1:-}" in
   test)
-    setup; build
+    setup; build; services
+    trap stop EXIT
     dotnet test CGSSDataTransfer.sln --no-build -nologo ;;
+  start)
+    setup; build; services
+    echo "SQL Server stand-in on 127.0.0.1:$SQL_PORT (logs in run/); stop with: bash run.sh stop" ;;
+  stop)
+    stop ;;
   *)
-    echo "usage: bash run.sh test" >&2; exit 2 ;;
+    echo "usage: bash run.sh test|start|stop" >&2; exit 2 ;;
 esac
