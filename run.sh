@@ -3,12 +3,14 @@
 #   bash run.sh test    install what is missing, build, start the services, run the tests, stop the services
 #   bash run.sh start   install what is missing, build, start the services and keep them running
 #   bash run.sh stop    stop the services that run.sh started
+#   bash run.sh schedule YEAR   the scheduled run (upload, cancel, poll) of that year, on the running services
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 TOP=$PWD
 RUN=$TOP/run
 SQL_PORT=14330
+CGSS_PORT=18090
 PG="Host=/var/run/postgresql;Username=root;Database=cgss"
 
 setup() {
@@ -37,7 +39,7 @@ wait_port() {
 # background NAME COMMAND...: runs a service, its output in run/NAME.log, its pid in run/NAME.pid
 background() {
   local name=$1; shift
-  "$@" >"$RUN/$name.log" 2>&1 &
+  setsid "$@" >"$RUN/$name.log" 2>&1 &
   echo $! >"$RUN/$name.pid"
 }
 
@@ -55,7 +57,9 @@ services() {
   su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = 'root'\"" | grep -q 1 || su postgres -c "createuser -s root"
   background sqlserver dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll $SQL_PORT "$PG" \
     001_CGSSDataTransferDAT/sql/CGSSDataTransfer.sql stubs/SampleData.sql
+  background cgss dotnet stubs/CGSSService/bin/Debug/net10.0/CGSSService.dll $CGSS_PORT cgss-demo demo-pass
   wait_port $SQL_PORT
+  wait_port $CGSS_PORT
 }
 
 case "${1:-}" in
@@ -65,9 +69,12 @@ case "${1:-}" in
     dotnet test CGSSDataTransfer.sln --no-build -nologo ;;
   start)
     setup; build; services
-    echo "SQL Server stand-in on 127.0.0.1:$SQL_PORT (logs in run/); stop with: bash run.sh stop" ;;
+    echo "SQL Server stand-in on 127.0.0.1:$SQL_PORT, CGSS service stand-in on 127.0.0.1:$CGSS_PORT (logs in run/)"
+    echo "stop with: bash run.sh stop" ;;
+  schedule)
+    mono 004_CGSSDataTransferSchedule/bin/Debug/net48/CGSSDataTransferSchedule.exe "${2:?usage: bash run.sh schedule YEAR}" ;;
   stop)
     stop ;;
   *)
-    echo "usage: bash run.sh test|start|stop" >&2; exit 2 ;;
+    echo "usage: bash run.sh test|start|schedule YEAR|stop" >&2; exit 2 ;;
 esac
