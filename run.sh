@@ -11,12 +11,18 @@ TOP=$PWD
 RUN=$TOP/run
 SQL_PORT=14330
 CGSS_PORT=18090
+WEB_PORT=8080
+FASTCGI_PORT=9000
+SITE=$TOP/003_CGSSDataTransferWeb/src
+PAGE=http://127.0.0.1:$WEB_PORT/FrmCGSSDataTransfer_CGSSDataTransfer/Default.aspx
 PG="Host=/var/run/postgresql;Username=root;Database=cgss"
 
 setup() {
   local missing=()
   command -v mono >/dev/null || missing+=(mono-complete)
   command -v pg_ctlcluster >/dev/null || missing+=(postgresql)
+  command -v fastcgi-mono-server4 >/dev/null || missing+=(mono-fastcgi-server4)
+  command -v nginx >/dev/null || missing+=(nginx-light)
   if [ ${#missing[@]} -gt 0 ]; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${missing[@]}"
@@ -58,8 +64,34 @@ services() {
   background sqlserver dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll $SQL_PORT "$PG" \
     001_CGSSDataTransferDAT/sql/CGSSDataTransfer.sql stubs/SampleData.sql
   background cgss dotnet stubs/CGSSService/bin/Debug/net10.0/CGSSService.dll $CGSS_PORT cgss-demo demo-pass
-  wait_port $SQL_PORT
-  wait_port $CGSS_PORT
+  background fastcgi fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FASTCGI_PORT
+  mkdir -p "$RUN/nginx"
+  cat >"$RUN/nginx/nginx.conf" <<CONF
+daemon off;
+pid $RUN/nginx/nginx.master;
+error_log $RUN/nginx/error.log;
+events {}
+http {
+  access_log off;
+  client_body_temp_path $RUN/nginx/body;
+  fastcgi_temp_path $RUN/nginx/fastcgi;
+  proxy_temp_path $RUN/nginx/proxy;
+  uwsgi_temp_path $RUN/nginx/uwsgi;
+  scgi_temp_path $RUN/nginx/scgi;
+  server {
+    listen 127.0.0.1:$WEB_PORT;
+    root $SITE;
+    location / {
+      fastcgi_pass 127.0.0.1:$FASTCGI_PORT;
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_param PATH_INFO "";
+    }
+  }
+}
+CONF
+  background nginx nginx -c "$RUN/nginx/nginx.conf" -p "$RUN/nginx"
+  for port in $SQL_PORT $CGSS_PORT $FASTCGI_PORT $WEB_PORT; do wait_port $port; done
 }
 
 case "${1:-}" in
@@ -70,6 +102,7 @@ case "${1:-}" in
   start)
     setup; build; services
     echo "SQL Server stand-in on 127.0.0.1:$SQL_PORT, CGSS service stand-in on 127.0.0.1:$CGSS_PORT (logs in run/)"
+    echo "The page: $PAGE"
     echo "stop with: bash run.sh stop" ;;
   schedule)
     mono 004_CGSSDataTransferSchedule/bin/Debug/net48/CGSSDataTransferSchedule.exe "${2:?usage: bash run.sh schedule YEAR}" ;;

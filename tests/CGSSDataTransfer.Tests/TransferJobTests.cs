@@ -86,6 +86,17 @@ namespace CGSSDataTransfer.Tests
         }
 
         [Fact]
+        public void TheCaseListJoinsEachCaseOfTheYearToItsLatestUpload()
+        {
+            var list = biz.GetCGSSLogDistinctALL(2023).AsEnumerable().ToDictionary(r => (string)r["CustomID"]);
+
+            Assert.Equal(12, list.Count);
+            Assert.Equal("A2023-007", list["A2023-007"]["CustomID1"]);
+            Assert.Equal("OK", list["A2023-007"]["Status"]);
+            Assert.Equal(System.DBNull.Value, list["A2023-011"]["CustomID1"]);
+        }
+
+        [Fact]
         public void TheScheduleProgramUploadsCancelsAndPolls()
         {
             var run = Process.Start(new ProcessStartInfo("mono", "CGSSDataTransferSchedule.exe 2023")
