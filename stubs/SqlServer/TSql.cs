@@ -110,8 +110,7 @@ public sealed class Executor : IDisposable
     private static NpgsqlParameter Parameter(string name, object value, NpgsqlDbType? type)
     {
         // Strings and NULLs go untyped, so PostgreSQL takes the type of the column they meet (citext).
-        var p = new NpgsqlParameter(name, type ?? NpgsqlDbType.Unknown) { Value = value ?? DBNull.Value };
-        return p;
+        return new NpgsqlParameter(name, type ?? NpgsqlDbType.Unknown) { Value = value ?? DBNull.Value };
     }
 
     private static void SetVariable(List<NpgsqlParameter> parameters, string name, object value)
