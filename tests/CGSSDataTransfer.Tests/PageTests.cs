@@ -27,7 +27,7 @@ namespace CGSSDataTransfer.Tests
             page.Get("?pageIndex=1&selectedIndex=1");
             var all = rows.Concat(page.Rows()).ToDictionary(r => r.Key, r => r.Value.Cells);
             Assert.Equal(13, all.Count);
-            Assert.Equal(new[] { "已上傳", "成功" }, all["A2023-007"].Skip(6).Take(2));
+            Assert.Equal(new[] { "112年2月15日", "已上傳", "成功" }, all["A2023-007"].Skip(5).Take(3));
             Assert.All(all.Where(r => r.Key != "A2023-007"), r => Assert.Equal("尚未上傳", r.Value[6]));
         }
 
