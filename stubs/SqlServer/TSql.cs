@@ -268,11 +268,11 @@ public sealed class Executor : IDisposable
                 i = end;
                 if ((word == "N" || word == "n") && i < sql.Length && sql[i] == '\'')
                     continue;
-                if (names != null)
-                    names.TryAdd(word.ToLowerInvariant(), word);
-                else
-                    SchemaNames[word.ToLowerInvariant()] = word;
                 string lower = word.ToLowerInvariant();
+                if (names != null)
+                    names.TryAdd(lower, word);
+                else
+                    SchemaNames[lower] = word;
                 if (lower == "isnull")
                     sb.Append("coalesce");
                 else if (lower == "getdate")

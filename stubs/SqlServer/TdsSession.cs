@@ -65,19 +65,22 @@ public sealed class TdsSession
     {
         var body = new MemoryStream();
         var header = new byte[8];
-        int type = -1, status;
+        int type = -1, status, first = -1;
         do
         {
             if (!ReadFully(header))
                 return (-1, 0, null);
             type = header[0];
             status = header[1];
+            if (first < 0)
+                first = status;
             var payload = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(2)) - 8];
             if (!ReadFully(payload))
                 return (-1, 0, null);
             body.Write(payload);
         } while ((status & 0x01) == 0);
-        return (type, header[1], body.ToArray());
+        // The reset-connection flags stand in the message's first packet.
+        return (type, first, body.ToArray());
     }
 
     private bool ReadFully(byte[] buffer)
