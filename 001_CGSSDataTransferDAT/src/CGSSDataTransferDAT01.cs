@@ -222,12 +222,13 @@ namespace CGSSDataTransfer.DAT
         , ref List<SqlParameter> tmpParameter)
         {
             // Builds one INSERT per row, all joined into a single batch. Every value goes into
-            // tmpParameter, so the command carries rows × columns parameters.
+            // tmpParameter, so the command carries rows × columns parameters; the callers keep
+            // that under SQL Server's limit with GetParameterBatches.
             string tmpString = "";
 
-            // The row counter starts at 1 and is appended to each column name to keep parameter
-            // names distinct across rows. For example, column Name in the second row becomes
-            // @Name2.
+            // The row counter starts at 1 and is appended to each column name after an underscore
+            // to keep parameter names distinct across rows. For example, column Name in the second
+            // row becomes @Name_2, and columns Tel and Tel1 never share a name.
             int tmpCounter = 1;
 
             foreach (DataRow oneRow in tmpInsertData.Rows)
@@ -252,7 +253,7 @@ VALUES
                 {
                     tmpColumnsString += dataCol.ColumnName + ",";
 
-                    string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + tmpCounter.ToString());
+                    string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + "_" + tmpCounter.ToString());
                     // Each value placeholder is followed by a comma and a newline. The trim below
                     // removes only the last comma, which leaves a trailing newline.
                     tmpColumnsValueString += tmpThisParameterName + "," + System.Environment.NewLine;
@@ -332,9 +333,9 @@ where  1= 1
                         string tmpAfterReplace = "";
 
                         object tmpFilteredData = DoCleanInput(oneRow[dataCol]);
-                        // Key and non-key columns share the same naming scheme of column plus row
-                        // counter, so each name is used once per row.
-                        string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + tmpCounter.ToString());
+                        // Key and non-key columns share the same naming scheme of column, underscore
+                        // and row counter, so each name is used once.
+                        string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + "_" + tmpCounter.ToString());
                         tmpAfterReplace = tmpOneColumnString_2.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
 
                         if (!oneRow[dataCol].Equals(DBNull.Value))
@@ -348,7 +349,7 @@ where  1= 1
                     {
                         string tmpAfterReplace = "";
                         object tmpFilteredData = DoCleanInput(oneRow[dataCol]);
-                        string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + tmpCounter.ToString());
+                        string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + "_" + tmpCounter.ToString());
                         tmpAfterReplace = tmpOneColumnString_1.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
 
                         if (!oneRow[dataCol].Equals(DBNull.Value))
@@ -378,7 +379,7 @@ where  1= 1
         }
 
         /// <summary>
-        /// Runs one update batch per DataTable, using the table's TableName as the target table.
+        /// Runs update batches per DataTable, using the table's TableName as the target table.
         /// The same key list applies to every table. The returned value is the sum of the
         /// affected-row counts.
         /// </summary>
@@ -391,16 +392,19 @@ where  1= 1
             {
                 // A fresh parameter list is used for each table so that one batch never carries
                 // another table's parameters.
-                List<SqlParameter> tmpPara = new List<SqlParameter>();
-                tmpString = GetUpdateStringFromDataTable(tmpDT.TableName, tmpDT, tmpKey, ref tmpPara);
-                tmpCount += myRunSQLCmd(tmpString, tmpConnectionTxt, tmpPara);
+                foreach (DataTable tmpBatch in GetParameterBatches(tmpDT))
+                {
+                    List<SqlParameter> tmpPara = new List<SqlParameter>();
+                    tmpString = GetUpdateStringFromDataTable(tmpDT.TableName, tmpBatch, tmpKey, ref tmpPara);
+                    tmpCount += myRunSQLCmd(tmpString, tmpConnectionTxt, tmpPara);
+                }
             }
 
             return tmpCount;
         }
 
         /// <summary>
-        /// Runs one insert batch per DataTable, named by TableName, and returns the total number of
+        /// Runs insert batches per DataTable, named by TableName, and returns the total number of
         /// rows affected.
         /// </summary>
         public int InsertDataFromDataTable(String tmpConnectionTxt, DataSet tmpDataSet)
@@ -409,12 +413,31 @@ where  1= 1
             int tmpCount = 0;
             foreach (DataTable tmpDT in tmpDataSet.Tables)
             {
-                List<SqlParameter> tmpPara = new List<SqlParameter>();
-                tmpString = GetInsetStringFromDataTable(tmpDT.TableName, tmpDT, ref tmpPara);
-                tmpCount += myRunSQLCmd(tmpString, tmpConnectionTxt, tmpPara);
+                foreach (DataTable tmpBatch in GetParameterBatches(tmpDT))
+                {
+                    List<SqlParameter> tmpPara = new List<SqlParameter>();
+                    tmpString = GetInsetStringFromDataTable(tmpDT.TableName, tmpBatch, ref tmpPara);
+                    tmpCount += myRunSQLCmd(tmpString, tmpConnectionTxt, tmpPara);
+                }
             }
 
             return tmpCount;
+        }
+
+        /// <summary>
+        /// Splits a table into tables of as many rows as one command can carry: every cell is one
+        /// parameter, and SQL Server takes at most 2100 parameters a request.
+        /// </summary>
+        private static IEnumerable<DataTable> GetParameterBatches(DataTable tmpDT)
+        {
+            int tmpRowsPerBatch = Math.Max(1, 2000 / Math.Max(1, tmpDT.Columns.Count));
+            for (int i = 0; i < tmpDT.Rows.Count; i += tmpRowsPerBatch)
+            {
+                DataTable tmpBatch = tmpDT.Clone();
+                for (int j = i; j < Math.Min(i + tmpRowsPerBatch, tmpDT.Rows.Count); j++)
+                    tmpBatch.ImportRow(tmpDT.Rows[j]);
+                yield return tmpBatch;
+            }
         }
         #endregion
 
@@ -664,7 +687,7 @@ where  1= 1
 
         protected static void WriteSqlLog(string pSql, dynamic SqlCommand)
         {
-            string HostName = Convert.ToString(SqlCommand.Connection.ConnectionString);
+            string HostName = Convert.ToString(SqlCommand?.Connection.ConnectionString);
             DbConnectionStringBuilder ConnectionBuilder = new DbConnectionStringBuilder();
             ConnectionBuilder.ConnectionString = HostName;
             // Password and Pwd are removed from the connection string before it is written to the
@@ -677,8 +700,8 @@ where  1= 1
             LogStringBuilder.AppendLine(string.Format("-- 連線字串：{0} ", HostName));
             LogStringBuilder.AppendLine("--==============================================================================================================================--");
 
-            // The parameter block is added only when a command object is given. The connection
-            // string is read from that same object earlier in this method.
+            // The parameter block is added only when a command object is given; without one the
+            // connection string above is left empty.
             if (SqlCommand != null)
                 LogStringBuilder.AppendLine(GetSqlParasDeclare(SqlCommand));
 

@@ -42,9 +42,8 @@ namespace CGSSDataTransfer.DAT
             // A new GUID is sent as the upload ID on every call, so retrying the call counts as a
             // separate upload.
             string tmpID = Guid.NewGuid().ToString("");
-            // Values are put into the URL without URL encoding, so a token containing & or = would
-            // break the query string.
-            url = url.Replace("{@tmpUrl}", baseUrl).Replace("{@Parameter1}", baseParameter1).Replace("{@Access_Token}", tmpAccessToken)
+            // The token is URL-encoded, so one containing + / = or & reaches the service unchanged.
+            url = url.Replace("{@tmpUrl}", baseUrl).Replace("{@Parameter1}", baseParameter1).Replace("{@Access_Token}", Uri.EscapeDataString(tmpAccessToken))
                                                    .Replace("{@Parameter2}", baseParameter2).Replace("{@UploadID}",tmpID);
             //====
             XmlDocument xmldoc = new XmlDocument();
@@ -60,10 +59,11 @@ namespace CGSSDataTransfer.DAT
 
             request.ContentType = "application/xml";
             request.Method = "POST";
-            Stream s = request.GetRequestStream();
-            // Save writes the XML declaration and the document to the request body.
-            xmldoc.Save(s);
-            s.Close();
+            using (Stream s = request.GetRequestStream())
+            {
+                // Save writes the XML declaration and the document to the request body.
+                xmldoc.Save(s);
+            }
 
 
 
@@ -103,7 +103,7 @@ namespace CGSSDataTransfer.DAT
             }
 
             string url = "{@tmpUrl}?{@Parameter1}={@Access_Token}&{@Parameter2}={@UploadID}";
-            url = url.Replace("{@tmpUrl}", baseUrl).Replace("{@Parameter1}", baseParameter1).Replace("{@Access_Token}", tmpAccessToken)
+            url = url.Replace("{@tmpUrl}", baseUrl).Replace("{@Parameter1}", baseParameter1).Replace("{@Access_Token}", Uri.EscapeDataString(tmpAccessToken))
                                                    .Replace("{@Parameter2}", baseParameter2).Replace("{@UploadID}", tmpUploadID);
 
             string retString = "";
@@ -120,10 +120,12 @@ namespace CGSSDataTransfer.DAT
             }
             else
             {
-                WebClient tmpNewData = new WebClient();
-                tmpNewData.Encoding = Encoding.UTF8;
-                retString = tmpNewData.DownloadString(url);
-                tmpRet[1] = retString;
+                using (WebClient tmpNewData = new WebClient())
+                {
+                    tmpNewData.Encoding = Encoding.UTF8;
+                    retString = tmpNewData.DownloadString(url);
+                    tmpRet[1] = retString;
+                }
             }
             return  tmpRet;
         }//public string[] SearImportResult(DataTable tmpDT_CGSSParemeter, string tmpAccessToken, string tmpUploadID, WebClient tmpwc = null)
@@ -148,8 +150,8 @@ namespace CGSSDataTransfer.DAT
                 baseParameter2 = tmpURLs[0]["Data3"].ToString();
                 
             }
-            // The account row holds the login in Data1 and the password in Data2; both are sent in
-            // the query string of a GET request.
+            // The account row holds the login in Data1 and the password in Data2; both are sent,
+            // URL-encoded, in the query string of a GET request.
             DataRow[] tmpAcounts = tmpDT_CGSSParemeter.Select("ParemeterName='CGSS_account'");
             string account = "";
             string pw = "";
@@ -161,17 +163,19 @@ namespace CGSSDataTransfer.DAT
             }
 
             string url = "{@tmpUrl}?{@Parameter1}={@Account}&{@Parameter2}={@Password}";
-            url = url.Replace("{@tmpUrl}", baseUrl).Replace("{@Parameter1}", baseParameter1).Replace("{@Account}", account)
-                                                   .Replace("{@Parameter2}", baseParameter2).Replace("{@Password}", pw);
+            url = url.Replace("{@tmpUrl}", baseUrl).Replace("{@Parameter1}", baseParameter1).Replace("{@Account}", Uri.EscapeDataString(account))
+                                                   .Replace("{@Parameter2}", baseParameter2).Replace("{@Password}", Uri.EscapeDataString(pw));
 
 
             string retString = "";
             //網路上撈資料
-            WebClient tmpNewData = new WebClient();
-            //字碼格式
-            tmpNewData.Encoding = Encoding.UTF8;
-            //撈資料
-            retString = tmpNewData.DownloadString(url);
+            using (WebClient tmpNewData = new WebClient())
+            {
+                //字碼格式
+                tmpNewData.Encoding = Encoding.UTF8;
+                //撈資料
+                retString = tmpNewData.DownloadString(url);
+            }
             
             // The raw response text is returned, which the caller parses into
             // Response_AccessTokenStatus.

@@ -40,8 +40,9 @@ namespace CGSSDataTransfer.DAT
             writer.Flush();
             string tmpXML = System.Text.Encoding.UTF8.GetString(ms.ToArray());
             // The list root is renamed to Import, and the ReplaceNull wrapper tags are removed so
-            // that ExternalSubsidy and Payment items sit directly under Application.
-            return tmpXML.ToString().Replace("<ListOfApplication>", "<Import>").Replace("</ListOfApplication>", "</Import>").Replace("<ReplaceNull>", "").Replace("</ReplaceNull>", "")
+            // that ExternalSubsidy and Payment items sit directly under Application; a null list
+            // leaves an empty <ReplaceNull /> element, which is removed too.
+            return tmpXML.ToString().Replace("<ListOfApplication>", "<Import>").Replace("</ListOfApplication>", "</Import>").Replace("<ReplaceNull>", "").Replace("</ReplaceNull>", "").Replace("<ReplaceNull />", "")
                                              .Replace("<ListOfCancellation>", "<Import>").Replace("</ListOfCancellation>", "</Import>").Trim();
         }//public string TrunXMLString(object tmpobj)
         #endregion

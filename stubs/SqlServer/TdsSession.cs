@@ -171,6 +171,9 @@ public sealed class TdsSession
         }
         if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || values.Count == 0)
             return ErrorReply($"Only sp_executesql is supported, not {procedure}", true);
+        // Like SQL Server, a request takes at most 2100 parameters.
+        if (values.Count > 2100)
+            return ErrorReply($"A request takes at most 2100 parameters, not {values.Count}", true);
         string sql = values[0].value as string ?? "";
         // The first two are the statement and its parameter declarations; the typed values follow.
         var parameters = values.Skip(2).ToList();

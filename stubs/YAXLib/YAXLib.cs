@@ -4,7 +4,7 @@
 // - properties are written in declaration order, renamed by YAXSerializeAs;
 // - YAXAttributeForClass writes the value as an attribute of the object's own element,
 //   YAXAttributeFor("X") as an attribute of the element X;
-// - a list property becomes a wrapper element holding its items, always closed with a full end tag;
+// - a list property becomes a wrapper element holding its items, an empty element when it has none or is null;
 // - null properties are kept as empty elements, null attribute values are left out.
 using System;
 using System.Collections;
@@ -94,7 +94,7 @@ namespace YAXLib
             {
                 foreach (object item in (IEnumerable)value ?? new object[0])
                     WriteElement(writer, ElementName(item?.GetType() ?? itemType), item, itemType);
-                writer.WriteFullEndElement();
+                writer.WriteEndElement();
                 return;
             }
             if (value == null)

@@ -81,6 +81,23 @@ namespace CGSSDataTransfer.Tests
         }
 
         [Fact]
+        public void TablesOfMoreCellsThanACommandTakesAreInsertedAndUpdatedWhole()
+        {
+            var log = dat.GetCGSSLogDistinct(TestDb.ConnectionString, 2023).Clone();
+            log.TableName = "CGSSLog";
+            for (int i = 0; i < 250; i++)
+                log.Rows.Add("BULK-" + i, new DateTime(2024, 1, 1).AddMinutes(i), "<Import />", DBNull.Value, DBNull.Value, DBNull.Value, "bulk", "1", DBNull.Value, "1");
+            var set = new DataSet();
+            set.Tables.Add(log);
+            Assert.Equal(250, dat.InsertDataFromDataTable(TestDb.ConnectionString, set));
+
+            foreach (DataRow row in log.Rows)
+                row["Status"] = "OK";
+            Assert.Equal(250, dat.UpdateDataFromDataTable(TestDb.ConnectionString, set, new List<string> { "CustomID", "UploadDateTime" }));
+            Assert.Equal(250, DataBaseExt.SelectQueryData("SELECT CustomID FROM CGSSLog WHERE UploadID = N'bulk' AND Status = N'OK'").Rows.Count);
+        }
+
+        [Fact]
         public void ErrorsAndRolledBackTransactionsLeaveNoTrace()
         {
             Assert.Throws<SqlException>(() => DataBaseExt.SelectQueryData("SELECT * FROM NoSuchTable"));
