@@ -86,6 +86,8 @@ namespace CGSSDataTransfer.Biz
                 }
                 //實際更新筆數
                 int ud = 0;
+                // The failures of single records, reported once every record has had its turn.
+                List<Exception> tmpErrors = new List<Exception>();
                 foreach (DataRow row in dt.Rows)
                 {
 
@@ -126,8 +128,8 @@ namespace CGSSDataTransfer.Biz
                         //開啟交易模式
                         using (TransactionScope Executing = new TransactionScope())
                         {
-                            // An exception is swallowed per record, so one bad record never stops
-                            // the rest of the batch.
+                            // An exception is caught per record, so one bad record never stops
+                            // the rest of the batch; it is reported after the loop.
                             try
                             {
                                 foreach (Application tmpinfo in appList)
@@ -159,7 +161,7 @@ namespace CGSSDataTransfer.Biz
                                         {
                                             Response_errorStatus tmperrorxml = new Response_errorStatus();
                                             tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(azureUpload);
-
+                                            throw new Exception(tmperrorxml.Message);
                                         }
                                         else
                                         {
@@ -205,7 +207,7 @@ namespace CGSSDataTransfer.Biz
                                     {
                                         Response_errorStatus tmperrorxml = new Response_errorStatus();
                                         tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(azureUpload);
-
+                                        throw new Exception(tmperrorxml.Message);
                                     }
                                     else
                                     {
@@ -234,18 +236,21 @@ namespace CGSSDataTransfer.Biz
                                         SaveLogDistinct_Import(tmpconnectionText, importDatatable, dt2);
                                     }
                                 }
-                                // Complete is reached only if nothing above threw, so any
-                                // exception rolls back both log writes for this record and the
-                                // loop moves on to the next record. A send that has already
-                                // reached the service is not undone by the rollback.
+                                // An exception above keeps the log writes made before it, so a
+                                // send that has already reached the service stays logged, and the
+                                // loop moves on to the next record.
                                 Executing.Complete();
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                Executing.Complete();
+                                tmpErrors.Add(ex);
                             }
                         }
                     }
                 }
+                if (tmpErrors.Count > 0)
+                    throw new AggregateException(tmpErrors);
             }
         }
 
@@ -520,16 +525,15 @@ namespace CGSSDataTransfer.Biz
                     using (TransactionScope Executing = new TransactionScope())
                     {
                         // All cancellations share one transaction, unlike uploads, which use one
-                        // per record. A failure anywhere discards the log writes for the whole
-                        // batch, even though earlier cancellations were already sent.
+                        // per record. A failure stops the batch and is reported to the caller; the
+                        // log writes of the cancellations already sent are kept.
                         try
                         {
                         foreach (string S in tmpLS_Cancellation)
                         {
                                 // A CustomID passed in by the caller that is not in this year's
                                 // source data gives null here, or an empty array in the Select
-                                // below. The resulting exception is caught, and it also rolls back
-                                // every cancellation logged earlier in this batch.
+                                // below, and the resulting exception ends the batch.
                                 CGSSLogDistinctDTO tmpCGSSinfo = lsCGSS.Where(x => x.CustomID == S).FirstOrDefault();
                                 //刪除報關來文
                                 Cancellation tmpCancel = new Cancellation();
@@ -563,6 +567,7 @@ namespace CGSSDataTransfer.Biz
                                     {
                                         Response_errorStatus tmperrorxml = new Response_errorStatus();
                                         tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(azureUpload);
+                                        throw new Exception(tmperrorxml.Message);
                                     }
                                     else
                                     {
@@ -598,6 +603,8 @@ namespace CGSSDataTransfer.Biz
                         }
                         catch (Exception)
                         {
+                            Executing.Complete();
+                            throw;
                         }
                     }
                 }

@@ -42,6 +42,10 @@ namespace CGSSDataTransfer.Tests
             biz.DoTransData(Cs, 2023, new List<string> { "A2023-003" }, false);
             Assert.Equal(2, Log("CGSSLog", "A2023-003").Count);
             Assert.Single(Log("CGSSLog", "A2023-004"));
+
+            TestDb.Run("UPDATE CGSSParameter SET Data1 = N'http://127.0.0.1:1/upload' WHERE ParemeterName = N'Url_upload'");
+            Assert.Throws<System.AggregateException>(() => biz.DoTransData(Cs, 2023, new List<string> { "A2023-004" }, false));
+            Assert.Single(Log("CGSSLog", "A2023-004"));
         }
 
         [Fact]
@@ -73,6 +77,9 @@ namespace CGSSDataTransfer.Tests
             Assert.Equal(2, Log("CGSSLog", "A2023-007").Count);
             biz.DeleteTransData(Cs, 2023, new List<string> { "A2023-007" });
             Assert.Equal(3, Log("CGSSLog", "A2023-007").Count);
+
+            Assert.ThrowsAny<System.Exception>(() => biz.DeleteTransData(Cs, 2023, new List<string> { "A2023-007", "A2022-001" }));
+            Assert.Equal(4, Log("CGSSLog", "A2023-007").Count);
         }
 
         [Fact]
