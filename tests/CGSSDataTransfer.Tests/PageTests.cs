@@ -80,6 +80,12 @@ namespace CGSSDataTransfer.Tests
             Assert.StartsWith("已更新資料", page.Alert);
             Assert.Equal("成功", page.Rows()["A2023-001"].Cells[7]);
             Assert.Equal(new[] { "失敗", "Subject can not be empty." }, page.Rows()["A2023-008"].Cells.Skip(7).Take(2));
+
+            TestDb.Run("UPDATE CGSSLogDistinct SET Status = N'Service Unavailable' WHERE CustomID = N'A2023-001'");
+            TestDb.Run("UPDATE CGSSLogDistinct SET Status = N'{\"Status\":11,\"IsCompleted\":true,\"Failures\":[\"[]\"]}' WHERE CustomID = N'A2023-008'");
+            page.Get();
+            Assert.Equal(new[] { "失敗", "Service Unavailable" }, page.Rows()["A2023-001"].Cells.Skip(7).Take(2));
+            Assert.Equal(new[] { "失敗", "" }, page.Rows()["A2023-008"].Cells.Skip(7).Take(2));
         }
 
         [Fact]

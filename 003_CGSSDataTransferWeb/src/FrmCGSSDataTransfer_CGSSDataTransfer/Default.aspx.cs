@@ -256,17 +256,24 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
                         else
                         {
                             item.GV_UploadStauus = "失敗";
-                            // Any non-OK status must be valid JSON of this shape, or
-                            // deserialization throws and the whole page load fails.
-                            var tmpJ = JsonConvert.DeserializeObject<Response_errorStatus_Message>(item.Status);                                
-                            if (tmpJ.IsCompleted && tmpJ.Failures.Count > 0)                                    
+                            // A status that is not JSON of this shape is shown as it is, and an
+                            // empty failure list leaves no message.
+                            try
                             {
-                                List<Failures> itemlists = new List<Failures>();
-                                // The first failure entry is itself parsed as a JSON list, and its
-                                // first description becomes the row's error message.
-                                var strResult = tmpJ.Failures.FirstOrDefault().ToString();
-                                itemlists = JsonConvert.DeserializeObject<List<Failures>>(strResult);
-                                item.GV_CanUploadStatusErrorMessage = itemlists.FirstOrDefault().Description;
+                                var tmpJ = JsonConvert.DeserializeObject<Response_errorStatus_Message>(item.Status);                                
+                                if (tmpJ.IsCompleted && tmpJ.Failures.Count > 0)                                    
+                                {
+                                    List<Failures> itemlists = new List<Failures>();
+                                    // The first failure entry is itself parsed as a JSON list, and its
+                                    // first description becomes the row's error message.
+                                    var strResult = tmpJ.Failures.FirstOrDefault().ToString();
+                                    itemlists = JsonConvert.DeserializeObject<List<Failures>>(strResult);
+                                    item.GV_CanUploadStatusErrorMessage = itemlists?.FirstOrDefault()?.Description;
+                                }
+                            }
+                            catch (JsonException)
+                            {
+                                item.GV_CanUploadStatusErrorMessage = item.Status;
                             }
                                 
                         }
