@@ -13,7 +13,7 @@ SQL_PORT=14330
 CGSS_PORT=18090
 WEB_PORT=8080
 FASTCGI_PORT=9000
-SITE=$TOP/003_CGSSDataTransferWeb/src
+SITE=$TOP/CGSSDataTransfer.Web
 PAGE=http://127.0.0.1:$WEB_PORT/FrmCGSSDataTransfer_CGSSDataTransfer/Default.aspx
 PG="Host=/var/run/postgresql;Username=root;Database=cgss"
 
@@ -62,7 +62,7 @@ services() {
   pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
   su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = 'root'\"" | grep -q 1 || su postgres -c "createuser -s root"
   background sqlserver dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll $SQL_PORT "$PG" \
-    001_CGSSDataTransferDAT/sql/CGSSDataTransfer.sql stubs/SampleData.sql
+    CGSSDataTransfer.DAT/sql/CGSSDataTransfer.sql stubs/SampleData.sql
   background cgss dotnet stubs/CGSSService/bin/Debug/net10.0/CGSSService.dll $CGSS_PORT cgss-demo demo-pass
   background fastcgi fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FASTCGI_PORT
   mkdir -p "$RUN/nginx"
@@ -105,7 +105,7 @@ case "${1:-}" in
     echo "The page: $PAGE"
     echo "stop with: bash run.sh stop" ;;
   schedule)
-    mono 004_CGSSDataTransferSchedule/bin/Debug/net48/CGSSDataTransferSchedule.exe "${2:?usage: bash run.sh schedule YEAR}" ;;
+    mono CGSSDataTransfer.Schedule/bin/Debug/net48/CGSSDataTransferSchedule.exe "${2:?usage: bash run.sh schedule YEAR}" ;;
   stop)
     stop ;;
   *)

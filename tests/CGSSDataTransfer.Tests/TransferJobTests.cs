@@ -108,7 +108,7 @@ namespace CGSSDataTransfer.Tests
         {
             var run = Process.Start(new ProcessStartInfo("mono", "CGSSDataTransferSchedule.exe 2023")
             {
-                WorkingDirectory = System.IO.Path.GetDirectoryName(TestDb.FindFile("004_CGSSDataTransferSchedule/bin/Debug/net48/CGSSDataTransferSchedule.exe")),
+                WorkingDirectory = System.IO.Path.GetDirectoryName(TestDb.FindFile("CGSSDataTransfer.Schedule/bin/Debug/net48/CGSSDataTransferSchedule.exe")),
                 UseShellExecute = false,
             });
             Assert.True(run.WaitForExit(120000));
