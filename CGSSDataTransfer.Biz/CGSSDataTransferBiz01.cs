@@ -144,7 +144,7 @@ namespace CGSSDataTransfer.Biz
                                 }
                                 //將回傳的物件轉成XML
                                 string SendXMLString = "";
-                                SendXMLString = tmpXD.TrunXMLString(appList2).ToString();
+                                SendXMLString = tmpXD.TurnXMLString(appList2).ToString();
                                 if (IsComparisonData)
                                 {
                                     // The XML is compared with the latest stored upload only after
@@ -152,22 +152,22 @@ namespace CGSSDataTransfer.Biz
                                     // remapped is compared in its remapped form.
                                     if (ComparisonData(SendXMLString, row, dt2))
                                     {
-                                        string azureUpload = "";
+                                        string tmpUploadReply = "";
                                         //送出報關單資料到海關JAVA平台
-                                        azureUpload = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
+                                        tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
 
                                         //1. 是失敗訊息(集中送出或傳舊格式來文)
-                                        if (azureUpload.Contains("Message"))
+                                        if (tmpUploadReply.Contains("Message"))
                                         {
                                             Response_errorStatus tmperrorxml = new Response_errorStatus();
-                                            tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(azureUpload);
+                                            tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
                                             throw new Exception(tmperrorxml.Message);
                                         }
                                         else
                                         {
                                             Response_Successful tmpOKxml = new Response_Successful();
                                             //JSON 序列化物件內容並且加以輸出
-                                            tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(azureUpload);
+                                            tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
 
                                             //實得上傳成功，記入上傳紀錄檔
                                             System.Data.DataSet importDataset = new System.Data.DataSet();
@@ -199,21 +199,21 @@ namespace CGSSDataTransfer.Biz
                                 }
                                 else
                                 {
-                                    string azureUpload = "";
+                                    string tmpUploadReply = "";
                                     //送出報關單資料到海關JAVA平台
-                                    azureUpload = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
+                                    tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
                                     //1. 是失敗訊息(集中送出或傳舊格式來文)
-                                    if (azureUpload.Contains("Message"))
+                                    if (tmpUploadReply.Contains("Message"))
                                     {
                                         Response_errorStatus tmperrorxml = new Response_errorStatus();
-                                        tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(azureUpload);
+                                        tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
                                         throw new Exception(tmperrorxml.Message);
                                     }
                                     else
                                     {
                                         Response_Successful tmpOKxml = new Response_Successful();
                                         //JSON 序列化物件內容並且加以輸出
-                                        tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(azureUpload);
+                                        tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
 
                                         //實得上傳成功，記入上傳紀錄檔
                                         System.Data.DataSet importDataset = new System.Data.DataSet();
@@ -406,7 +406,7 @@ namespace CGSSDataTransfer.Biz
                 foreach (DataRow row in dt2.Rows)
                 {
                     //搜尋
-                    string[] Result = tmpCP.SearImportResult(tmpCGSSParameter, tmpAccessToken.AccessToken.ToString(), row["UploadID"].ToString(), (WebClient)null);
+                    string[] Result = tmpCP.SearchImportResult(tmpCGSSParameter, tmpAccessToken.AccessToken.ToString(), row["UploadID"].ToString(), (WebClient)null);
 
                     List<string> UpdateDataKey = new List<string>();
                     //修改資料庫上傳記錄檔 (搜尋)
@@ -529,15 +529,15 @@ namespace CGSSDataTransfer.Biz
                         // log writes of the cancellations already sent are kept.
                         try
                         {
-                        foreach (string S in tmpLS_Cancellation)
+                        foreach (string tmpCustomID in tmpLS_Cancellation)
                         {
                                 // A CustomID passed in by the caller that is not in this year's
                                 // source data gives null here, or an empty array in the Select
                                 // below, and the resulting exception ends the batch.
-                                CGSSLogDistinctDTO tmpCGSSinfo = lsCGSS.Where(x => x.CustomID == S).FirstOrDefault();
+                                CGSSLogDistinctDTO tmpCGSSinfo = lsCGSS.Where(x => x.CustomID == tmpCustomID).FirstOrDefault();
                                 //刪除報關來文
                                 Cancellation tmpCancel = new Cancellation();
-                                tmpCancel.CustomID = S;
+                                tmpCancel.CustomID = tmpCustomID;
                                 // The cancellation reason is the rejection reason, falling back to
                                 // "退件" when that reason is empty.
                                 tmpCancel.Function = "0";
@@ -551,29 +551,29 @@ namespace CGSSDataTransfer.Biz
                                 List<Cancellation> appList = new List<Cancellation>();
                                 appList.Add(tmpCancel);
 
-                                DataRow row = dt.Select("CustomID='" + S + "'")[0];
+                                DataRow row = dt.Select("CustomID='" + tmpCustomID + "'")[0];
                                 //這是KBN
                                 if (row["核准狀態"].ToString().Equals("不核准"))
                                 {
                                     //將回傳的物件轉成XML
                                     string SendXMLString = "";
-                                    SendXMLString = tmpXD.TrunXMLString(appList).ToString();
+                                    SendXMLString = tmpXD.TurnXMLString(appList).ToString();
 
-                                    string azureUpload = "";
+                                    string tmpUploadReply = "";
                                     //送出報關單資料到海關JAVA平台
-                                    azureUpload = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, tmpAccessToken.AccessToken.ToString());
+                                    tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, tmpAccessToken.AccessToken.ToString());
                                     //1. 是失敗訊息(集中送出或傳舊格式來文)
-                                    if (azureUpload.Contains("Message"))
+                                    if (tmpUploadReply.Contains("Message"))
                                     {
                                         Response_errorStatus tmperrorxml = new Response_errorStatus();
-                                        tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(azureUpload);
+                                        tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
                                         throw new Exception(tmperrorxml.Message);
                                     }
                                     else
                                     {
                                         Response_Successful tmpOKxml = new Response_Successful();
                                         //JSON 序列化物件內容並且加以輸出
-                                        tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(azureUpload);
+                                        tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
 
                                         //實得上傳成功，記入上傳紀錄檔
                                         System.Data.DataSet importDataset = new System.Data.DataSet();
@@ -617,8 +617,8 @@ namespace CGSSDataTransfer.Biz
         /// </summary>
         public DataTable getCGSSParameterDT(string tmpconnectionText)
         {
-            CGSSDataTransfer.DAT.CGSSDataTransferDAT01 tmpDT = new CGSSDataTransfer.DAT.CGSSDataTransferDAT01();
-            return tmpDT.GetCGSSParameter(tmpconnectionText);
+            CGSSDataTransfer.DAT.CGSSDataTransferDAT01 tmpDAT = new CGSSDataTransfer.DAT.CGSSDataTransferDAT01();
+            return tmpDAT.GetCGSSParameter(tmpconnectionText);
         }
 
         /// <summary>

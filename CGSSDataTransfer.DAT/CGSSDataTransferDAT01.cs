@@ -218,7 +218,7 @@ namespace CGSSDataTransfer.DAT
         /// <param name="tmpInsertData">欲新增的資料DataTable</param>
         /// <param name="tmpParameter">SqlParameter的額外參數</param>
         /// <returns></returns>
-        public string GetInsetStringFromDataTable(string tmpTableName, DataTable tmpInsertData
+        public string GetInsertStringFromDataTable(string tmpTableName, DataTable tmpInsertData
         , ref List<SqlParameter> tmpParameter)
         {
             // Builds one INSERT per row, all joined into a single batch. Every value goes into
@@ -320,8 +320,8 @@ where  1= 1
 
                 // The SET form has no leading AND. The WHERE form starts with AND so it can follow
                 // "where 1= 1".
-                string tmpOneColumnString_1 = " {@column} = {@paraname}";
-                string tmpOneColumnString_2 = "AND {@column} = {@paraname}";
+                string tmpSetColumnString = " {@column} = {@paraname}";
+                string tmpWhereColumnString = "AND {@column} = {@paraname}";
                 string tmpKeyString = "";
                 string tmpUpdateDataString = "";
                 string tmpParameterName = "@{@paraname}";
@@ -336,7 +336,7 @@ where  1= 1
                         // Key and non-key columns share the same naming scheme of column, underscore
                         // and row counter, so each name is used once.
                         string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + "_" + tmpCounter.ToString());
-                        tmpAfterReplace = tmpOneColumnString_2.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
+                        tmpAfterReplace = tmpWhereColumnString.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
 
                         if (!oneRow[dataCol].Equals(DBNull.Value))
                             tmpParameter.Add(new SqlParameter(tmpThisParameterName, tmpFilteredData));
@@ -350,7 +350,7 @@ where  1= 1
                         string tmpAfterReplace = "";
                         object tmpFilteredData = DoCleanInput(oneRow[dataCol]);
                         string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + "_" + tmpCounter.ToString());
-                        tmpAfterReplace = tmpOneColumnString_1.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
+                        tmpAfterReplace = tmpSetColumnString.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
 
                         if (!oneRow[dataCol].Equals(DBNull.Value))
                             tmpParameter.Add(new SqlParameter(tmpThisParameterName, tmpFilteredData));
@@ -416,7 +416,7 @@ where  1= 1
                 foreach (DataTable tmpBatch in GetParameterBatches(tmpDT))
                 {
                     List<SqlParameter> tmpPara = new List<SqlParameter>();
-                    tmpString = GetInsetStringFromDataTable(tmpDT.TableName, tmpBatch, ref tmpPara);
+                    tmpString = GetInsertStringFromDataTable(tmpDT.TableName, tmpBatch, ref tmpPara);
                     tmpCount += myRunSQLCmd(tmpString, tmpConnectionTxt, tmpPara);
                 }
             }
@@ -687,17 +687,17 @@ where  1= 1
 
         protected static void WriteSqlLog(string pSql, dynamic SqlCommand)
         {
-            string HostName = Convert.ToString(SqlCommand?.Connection.ConnectionString);
+            string ConnectionString = Convert.ToString(SqlCommand?.Connection.ConnectionString);
             DbConnectionStringBuilder ConnectionBuilder = new DbConnectionStringBuilder();
-            ConnectionBuilder.ConnectionString = HostName;
+            ConnectionBuilder.ConnectionString = ConnectionString;
             // Password and Pwd are removed from the connection string before it is written to the
             // log file.
             ConnectionBuilder.Remove("Password");
             ConnectionBuilder.Remove("Pwd");
-            HostName = ConnectionBuilder.ConnectionString;
+            ConnectionString = ConnectionBuilder.ConnectionString;
             System.Text.StringBuilder LogStringBuilder = new System.Text.StringBuilder();
             LogStringBuilder.AppendLine(string.Format("-- 執行時間：{0} ", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff")));
-            LogStringBuilder.AppendLine(string.Format("-- 連線字串：{0} ", HostName));
+            LogStringBuilder.AppendLine(string.Format("-- 連線字串：{0} ", ConnectionString));
             LogStringBuilder.AppendLine("--==============================================================================================================================--");
 
             // The parameter block is added only when a command object is given; without one the

@@ -80,14 +80,14 @@ namespace CGSSDataTransfer.DAT
         }//public string CGSSSendData(DataTable tmpDT_CGSSParemeter , string tmpSendxml , string tmpAccessToken)
         
         /// <summary>
-        /// SearImportResult
+        /// SearchImportResult
         /// </summary>
         /// <param name="tmpDT_CGSSParemeter"></param>
         /// <param name="tmpAccessToken"></param>
         /// <param name="tmpUploadID"></param>
         /// <param name="tmpwc"></param>
         /// <returns></returns>
-        public string[] SearImportResult(DataTable tmpDT_CGSSParemeter , string tmpAccessToken, string tmpUploadID, WebClient tmpwc = null)
+        public string[] SearchImportResult(DataTable tmpDT_CGSSParemeter , string tmpAccessToken, string tmpUploadID, WebClient tmpwc = null)
         {
             DataRow[] tmpURLs = tmpDT_CGSSParemeter.Select("ParemeterName='Url_uploadstatus'");
             
@@ -120,15 +120,15 @@ namespace CGSSDataTransfer.DAT
             }
             else
             {
-                using (WebClient tmpNewData = new WebClient())
+                using (WebClient tmpWebClient = new WebClient())
                 {
-                    tmpNewData.Encoding = Encoding.UTF8;
-                    retString = tmpNewData.DownloadString(url);
+                    tmpWebClient.Encoding = Encoding.UTF8;
+                    retString = tmpWebClient.DownloadString(url);
                     tmpRet[1] = retString;
                 }
             }
             return  tmpRet;
-        }//public string[] SearImportResult(DataTable tmpDT_CGSSParemeter, string tmpAccessToken, string tmpUploadID, WebClient tmpwc = null)
+        }//public string[] SearchImportResult(DataTable tmpDT_CGSSParemeter, string tmpAccessToken, string tmpUploadID, WebClient tmpwc = null)
 
         /// <summary>
         /// getCGSSAccessToken
@@ -169,12 +169,12 @@ namespace CGSSDataTransfer.DAT
 
             string retString = "";
             //網路上撈資料
-            using (WebClient tmpNewData = new WebClient())
+            using (WebClient tmpWebClient = new WebClient())
             {
                 //字碼格式
-                tmpNewData.Encoding = Encoding.UTF8;
+                tmpWebClient.Encoding = Encoding.UTF8;
                 //撈資料
-                retString = tmpNewData.DownloadString(url);
+                retString = tmpWebClient.DownloadString(url);
             }
             
             // The raw response text is returned, which the caller parses into

@@ -13,13 +13,13 @@ namespace CGSSDataTransfer.DAT
 {
     public class XmlFormat
     {
-        #region TrunXMLString 鑄模
+        #region TurnXMLString 鑄模
         /// <summary>
-        /// TrunXMLString 鑄模
+        /// TurnXMLString 鑄模
         /// </summary>
         /// <param name="tmpobj"></param>
         /// <returns></returns>
-        public string TrunXMLString(object tmpobj)
+        public string TurnXMLString(object tmpobj)
         {
             // YAXLib serializes the runtime type, so a List<Application> produces a
             // ListOfApplication root element.
@@ -44,7 +44,7 @@ namespace CGSSDataTransfer.DAT
             // leaves an empty <ReplaceNull /> element, which is removed too.
             return tmpXML.ToString().Replace("<ListOfApplication>", "<Import>").Replace("</ListOfApplication>", "</Import>").Replace("<ReplaceNull>", "").Replace("</ReplaceNull>", "").Replace("<ReplaceNull />", "")
                                              .Replace("<ListOfCancellation>", "<Import>").Replace("</ListOfCancellation>", "</Import>").Trim();
-        }//public string TrunXMLString(object tmpobj)
+        }//public string TurnXMLString(object tmpobj)
         #endregion
 
         #region GetAPEntity
@@ -93,18 +93,18 @@ namespace CGSSDataTransfer.DAT
                 // The column holds <row>unit,amount</row> fragments. Each </row> becomes @ and the
                 // text is split on @, e.g. "<row>A,100</row><row>B,50</row>" gives "A,100",
                 // "B,50", "".
-                string[] tmpGVID = tmpRow["ExternalSubsidy_UnitName_Amount"].ToString().Replace("<row>", "").Replace("</row>", "@").Trim().Split('@');
+                string[] tmpEntries = tmpRow["ExternalSubsidy_UnitName_Amount"].ToString().Replace("<row>", "").Replace("</row>", "@").Trim().Split('@');
 
-                for (int i = 0; i < tmpGVID.Length; i++)
+                for (int i = 0; i < tmpEntries.Length; i++)
                 {
                     // Skips the empty piece that follows the last </row>.
-                    if (tmpGVID[i].Length > 0)
+                    if (tmpEntries[i].Length > 0)
                     {
                         ExternalSubsidy tmpExternalSubsidy = new ExternalSubsidy();
-                        string[] tmpGVID1 = tmpGVID[i].Split(',');
-                        tmpExternalSubsidy.ExternalSubsidy_UnitName = tmpGVID1[0].ToString();
+                        string[] tmpFields = tmpEntries[i].Split(',');
+                        tmpExternalSubsidy.ExternalSubsidy_UnitName = tmpFields[0].ToString();
                         // A piece without a comma throws IndexOutOfRange here.
-                        tmpExternalSubsidy.ExternalSubsidy_Amount = StrFun.atoi(tmpGVID1[1]).ToString();
+                        tmpExternalSubsidy.ExternalSubsidy_Amount = StrFun.atoi(tmpFields[1]).ToString();
 
                         tmpExternalSubsidyCollect.Add(tmpExternalSubsidy);
                     }
@@ -147,19 +147,19 @@ namespace CGSSDataTransfer.DAT
                 List<Payment> tmpPaymentCollect = new List<Payment>();
                 // Same row format as the external subsidy: date,payer,amount in each row; a row
                 // with fewer than three fields throws.
-                string[] tmpGVID = tmpRow["Payment_Date"].ToString().Replace("<row>", "").Replace("</row>", "@").Trim().Split('@');
+                string[] tmpEntries = tmpRow["Payment_Date"].ToString().Replace("<row>", "").Replace("</row>", "@").Trim().Split('@');
 
 
-                for (int i = 0; i < tmpGVID.Length; i++)
+                for (int i = 0; i < tmpEntries.Length; i++)
                 {
-                    if (tmpGVID[i].Length > 0)
+                    if (tmpEntries[i].Length > 0)
                     {
                         Payment tmpPayment = new Payment();
-                        string[] tmpGVID1 = tmpGVID[i].Split(',');
+                        string[] tmpFields = tmpEntries[i].Split(',');
                         
-                        tmpPayment.Payment_Date = tmpGVID1[0].ToString().Replace("/", "-");
-                        tmpPayment.Payment_Name = tmpGVID1[1];
-                        tmpPayment.Payment_Amount = StrFun.atoi(tmpGVID1[2]).ToString(); 
+                        tmpPayment.Payment_Date = tmpFields[0].ToString().Replace("/", "-");
+                        tmpPayment.Payment_Name = tmpFields[1];
+                        tmpPayment.Payment_Amount = StrFun.atoi(tmpFields[2]).ToString(); 
                         // Every payment uses the same source fund taken from the case row.
                         tmpPayment.Payment_SourceFund_Name = tmpRow["Payment_SourceFund_Name"].ToString();
                         tmpPayment.Payment_SourceFund_Year = tmpRow["Payment_SourceFund_Year"].ToString();
@@ -235,7 +235,7 @@ namespace CGSSDataTransfer.DAT
         public string Budget_Applied { get; set; }
 
         /// <summary>
-        /// A ReplaceNull wrapper is emitted here and removed later in TrunXMLString.
+        /// A ReplaceNull wrapper is emitted here and removed later in TurnXMLString.
         /// </summary>
         [YAXSerializeAs("ReplaceNull")]
         public List<ExternalSubsidy>  ExternalSubsidyCollect { get; set; }

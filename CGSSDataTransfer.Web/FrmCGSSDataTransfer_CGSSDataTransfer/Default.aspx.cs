@@ -109,7 +109,7 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
         public void ReLoad(bool isResetIndex = false)
         {
             
-            int aCENumAll = 0;
+            int aItemsCount = 0;
             var tmpdt = new CGSSDataTransferBiz01().GetCGSSLogDistinctBySearch(Session["default_Year"].atoi(), SearchValue);
             tmpLS_CGSSLogDistinctDTO = shareFunction01.DataToEntity.ToList<CGSSLogDistinctDTO>(tmpdt).ToList();
 
@@ -126,12 +126,12 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
             }
             else
                 tmpLS_DTO2 = GVshowDataChange(tmpLS_DTO.ToList());
-            aCENumAll = tmpLS_DTO2.Count();
+            aItemsCount = tmpLS_DTO2.Count();
             // Zero-based paging: with PageSize 10 and PageIndex 2, rows 20 to 29 are shown.
-            var aDataSet = tmpLS_DTO2.Skip(PageBar.PageIndex * PageBar.PageSize).Take(PageBar.PageSize).ToList();
+            var aPageData = tmpLS_DTO2.Skip(PageBar.PageIndex * PageBar.PageSize).Take(PageBar.PageSize).ToList();
 
-            ViewState["tmpLS_CGSSLogDistinctDTO"] = aDataSet;
-            PageBar.ItemsCount = aCENumAll;
+            ViewState["tmpLS_CGSSLogDistinctDTO"] = aPageData;
+            PageBar.ItemsCount = aItemsCount;
         }
         public void BindGridData()
         {
@@ -223,13 +223,13 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
         }
         public void SetDropDownValue(string objName, string text, string value, IEnumerable<object> dataSource)
         {
-            var dll = pnlSearch.FindControl(objName) as DropDownList;
-            if (dll != null)
+            var ddl = pnlSearch.FindControl(objName) as DropDownList;
+            if (ddl != null)
             {
-                dll.DataSource = dataSource;
-                dll.DataValueField = value;
-                dll.DataTextField = text;
-                dll.DataBind();
+                ddl.DataSource = dataSource;
+                ddl.DataValueField = value;
+                ddl.DataTextField = text;
+                ddl.DataBind();
             }
         }
         /// <summary>

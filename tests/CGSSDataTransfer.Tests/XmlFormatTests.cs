@@ -27,7 +27,7 @@ namespace CGSSDataTransfer.Tests
         {
             var format = new XmlFormat();
             var app = format.GetAPEntity(CaseRow("900", "<row>Agency A,100</row><row>Agency B,50</row>"));
-            string xml = format.TrunXMLString(new List<Application> { app });
+            string xml = format.TurnXMLString(new List<Application> { app });
 
             Assert.DoesNotContain("ReplaceNull", xml);
             var root = XDocument.Parse(xml).Root;
@@ -61,7 +61,7 @@ namespace CGSSDataTransfer.Tests
         public void ZeroConfirmAmountAndNoSubsidyLeaveEmptyElements()
         {
             var format = new XmlFormat();
-            string xml = format.TrunXMLString(new List<Application> { format.GetAPEntity(CaseRow("0", "")) });
+            string xml = format.TurnXMLString(new List<Application> { format.GetAPEntity(CaseRow("0", "")) });
 
             Assert.DoesNotContain("ReplaceNull", xml);
             var a = XDocument.Parse(xml).Root.Element("Application");
@@ -72,7 +72,7 @@ namespace CGSSDataTransfer.Tests
         [Fact]
         public void CancellationsBecomeAnImportDocument()
         {
-            string xml = new XmlFormat().TrunXMLString(new List<Cancellation> { new Cancellation { CustomID = "A002", Function = "0", Description = "退件" } });
+            string xml = new XmlFormat().TurnXMLString(new List<Cancellation> { new Cancellation { CustomID = "A002", Function = "0", Description = "退件" } });
 
             var root = XDocument.Parse(xml).Root;
             Assert.Equal("Import", root.Name.LocalName);
