@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Transactions;
 using System.Xml.Serialization;
 using CGSSDataTransfer.DAT;
@@ -53,29 +52,23 @@ namespace CGSSDataTransfer.Biz
             DataTable tmpCGSSParameter = this.getCGSSParameterDT(tmpconnectionText);
 
             //從國貨署取得Token
-            string OAuthToken = "";
             // Each of the three steps fetches its own token. A reply containing "Message" is taken
             // as a failure, and the whole step is skipped silently.
-            OAuthToken = tmpCP.getCGSSAccessToken(tmpCGSSParameter);
+            string OAuthToken = tmpCP.getCGSSAccessToken(tmpCGSSParameter);
             //是失敗訊息直接返回
             if (OAuthToken.Contains("Message"))
                 return;
 
-            Response_AccessTokenStatus accessToken = new Response_AccessTokenStatus();
             //JSON 序列化物件內容並且加以輸出
-            accessToken = JsonConvert.DeserializeObject<Response_AccessTokenStatus>(OAuthToken);
+            Response_AccessTokenStatus accessToken = JsonConvert.DeserializeObject<Response_AccessTokenStatus>(OAuthToken);
 
             //代表可以進行資料上傳
             if (accessToken.Status.Equals("0"))
             {
-                DataTable dt = new DataTable();
-                dt = TRD.GetTransCGSData(tmpconnectionText, tmpYear);//已審核核准或不核准的案件
-                DataTable dt2 = new DataTable();
-                dt2 = TRD.GetCGSSLogDistinct(tmpconnectionText, tmpYear);//上傳紀錄檔(目前最新一筆)
-                DataTable CGSSUploadIDs = new DataTable();
-                CGSSUploadIDs = TRD.GetNonUploadData(tmpconnectionText);//所有的送件編號(一直送不上去)
-                DataTable CGSSCustomIDChange = new DataTable();
-                CGSSCustomIDChange = TRD.GetCGSSCustomIDModify(tmpconnectionText);//取得送件編號異動
+                DataTable dt = TRD.GetTransCGSData(tmpconnectionText, tmpYear);//已審核核准或不核准的案件
+                DataTable dt2 = TRD.GetCGSSLogDistinct(tmpconnectionText, tmpYear);//上傳紀錄檔(目前最新一筆)
+                DataTable CGSSUploadIDs = TRD.GetNonUploadData(tmpconnectionText);//所有的送件編號(一直送不上去)
+                DataTable CGSSCustomIDChange = TRD.GetCGSSCustomIDModify(tmpconnectionText);//取得送件編號異動
 
 
 
@@ -84,16 +77,11 @@ namespace CGSSDataTransfer.Biz
                 {
                     ls.Add(row["CustomID"].ToString());
                 }
-                //實際更新筆數
-                int ud = 0;
                 // The failures of single records, reported once every record has had its turn.
                 List<Exception> tmpErrors = new List<Exception>();
                 foreach (DataRow row in dt.Rows)
                 {
 
-                    // This counter is incremented for every row, skipped ones included, and it is
-                    // never read.
-                    ud++;
                     //若審核狀態為不核准時，則不上傳報關案件
                     if (row["核准狀態"].ToString().Equals("不核准"))
                     {
@@ -109,8 +97,7 @@ namespace CGSSDataTransfer.Biz
                     //填入報關來文物件清單
                     List<Application> appList = new List<Application>();
                     List<Application> appList2 = new List<Application>();
-                    Application app = new Application();
-                    app = tmpXD.GetAPEntity(row);
+                    Application app = tmpXD.GetAPEntity(row);
 
                     // With a non-empty filter list, only the listed CustomIDs are uploaded. With
                     // null or an empty list, every approved record is uploaded.
@@ -143,8 +130,7 @@ namespace CGSSDataTransfer.Biz
                                     appList2.Add(tmpinfo);
                                 }
                                 //將回傳的物件轉成XML
-                                string SendXMLString = "";
-                                SendXMLString = tmpXD.TurnXMLString(appList2).ToString();
+                                string SendXMLString = tmpXD.TurnXMLString(appList2);
                                 if (IsComparisonData)
                                 {
                                     // The XML is compared with the latest stored upload only after
@@ -152,22 +138,19 @@ namespace CGSSDataTransfer.Biz
                                     // remapped is compared in its remapped form.
                                     if (ComparisonData(SendXMLString, row, dt2))
                                     {
-                                        string tmpUploadReply = "";
                                         //送出報關單資料到海關JAVA平台
-                                        tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
+                                        string tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
 
                                         //1. 是失敗訊息(集中送出或傳舊格式來文)
                                         if (tmpUploadReply.Contains("Message"))
                                         {
-                                            Response_errorStatus tmperrorxml = new Response_errorStatus();
-                                            tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
+                                            Response_errorStatus tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
                                             throw new Exception(tmperrorxml.Message);
                                         }
                                         else
                                         {
-                                            Response_Successful tmpOKxml = new Response_Successful();
                                             //JSON 序列化物件內容並且加以輸出
-                                            tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
+                                            Response_Successful tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
 
                                             //實得上傳成功，記入上傳紀錄檔
                                             System.Data.DataSet importDataset = new System.Data.DataSet();
@@ -199,21 +182,18 @@ namespace CGSSDataTransfer.Biz
                                 }
                                 else
                                 {
-                                    string tmpUploadReply = "";
                                     //送出報關單資料到海關JAVA平台
-                                    tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
+                                    string tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, accessToken.AccessToken.ToString());
                                     //1. 是失敗訊息(集中送出或傳舊格式來文)
                                     if (tmpUploadReply.Contains("Message"))
                                     {
-                                        Response_errorStatus tmperrorxml = new Response_errorStatus();
-                                        tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
+                                        Response_errorStatus tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
                                         throw new Exception(tmperrorxml.Message);
                                     }
                                     else
                                     {
-                                        Response_Successful tmpOKxml = new Response_Successful();
                                         //JSON 序列化物件內容並且加以輸出
-                                        tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
+                                        Response_Successful tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
 
                                         //實得上傳成功，記入上傳紀錄檔
                                         System.Data.DataSet importDataset = new System.Data.DataSet();
@@ -382,31 +362,25 @@ namespace CGSSDataTransfer.Biz
             DataTable tmpCGSSParameter = this.getCGSSParameterDT(tmpconnectionText);
 
             //從海關取得Token
-            string OAuthToken = "";
-            OAuthToken = tmpCP.getCGSSAccessToken(tmpCGSSParameter);
+            string OAuthToken = tmpCP.getCGSSAccessToken(tmpCGSSParameter);
             //是失敗訊息直接返回
             if (OAuthToken.Contains("Message"))
                 return;
 
-            Response_AccessTokenStatus tmpAccessToken = new Response_AccessTokenStatus();
             // JSON 序列化物件內容並且加以輸出
-            tmpAccessToken = JsonConvert.DeserializeObject<Response_AccessTokenStatus>(OAuthToken);
+            Response_AccessTokenStatus tmpAccessToken = JsonConvert.DeserializeObject<Response_AccessTokenStatus>(OAuthToken);
             //代表可以進行資料上傳
             if (tmpAccessToken.Status.Equals("0"))
             {
                 //取得案件異動資料
-                DataTable dt = new DataTable();
-                dt = this.TRD.GetTransCGSData(tmpconnectionText, tmpYear);//已審核核准或不核准的案件
+                DataTable dt = this.TRD.GetTransCGSData(tmpconnectionText, tmpYear);//已審核核准或不核准的案件
                 //取得上傳記錄(最近一筆)
-                DataTable dt2 = new DataTable();
-                dt2 = this.TRD.GetCGSSLogDistinct_Search(tmpconnectionText, tmpYear);//上傳紀錄檔(目前最新一筆)
+                DataTable dt2 = this.TRD.GetCGSSLogDistinct_Search(tmpconnectionText, tmpYear);//上傳紀錄檔(目前最新一筆)
 
-                //實際搜尋筆數
-                int ud = 0;
                 foreach (DataRow row in dt2.Rows)
                 {
                     //搜尋
-                    string[] Result = tmpCP.SearchImportResult(tmpCGSSParameter, tmpAccessToken.AccessToken.ToString(), row["UploadID"].ToString(), (WebClient)null);
+                    string[] Result = tmpCP.SearchImportResult(tmpCGSSParameter, tmpAccessToken.AccessToken.ToString(), row["UploadID"].ToString());
 
                     List<string> UpdateDataKey = new List<string>();
                     //修改資料庫上傳記錄檔 (搜尋)
@@ -479,26 +453,22 @@ namespace CGSSDataTransfer.Biz
             DataTable tmpCGSSParameter = this.getCGSSParameterDT(tmpconnectionText);
 
             //從海關取得Token
-            string OAuthToken = "";
-            OAuthToken = tmpCP.getCGSSAccessToken(tmpCGSSParameter);
+            string OAuthToken = tmpCP.getCGSSAccessToken(tmpCGSSParameter);
             //是失敗訊息直接返回
             if (OAuthToken.Contains("Message"))
                 return;
 
-            Response_AccessTokenStatus tmpAccessToken = new Response_AccessTokenStatus();
             //JSON 序列化物件內容並且加以輸出
-            tmpAccessToken = JsonConvert.DeserializeObject<Response_AccessTokenStatus>(OAuthToken);
+            Response_AccessTokenStatus tmpAccessToken = JsonConvert.DeserializeObject<Response_AccessTokenStatus>(OAuthToken);
 
             //代表可以進行資料上傳
             if (tmpAccessToken.Status.Equals("0"))
             {
                 //取得案件異動資料
-                DataTable dt = new DataTable();
-                dt = this.TRD.GetTransCGSData(tmpconnectionText, tmpYear);//已審核核准或不核准的案件
-                List<CGSSLogDistinctDTO> lsCGSS = DataToEntity.ToList<CGSSLogDistinctDTO>(dt).ToList();
+                DataTable dt = this.TRD.GetTransCGSData(tmpconnectionText, tmpYear);//已審核核准或不核准的案件
+                List<CGSSLogDistinctDTO> lsCGSS = DataToEntity.ToList<CGSSLogDistinctDTO>(dt);
                 //取得上傳記錄(最近一筆)
-                DataTable dt2 = new DataTable();
-                dt2 = this.TRD.GetCGSSLogDistinct(tmpconnectionText, tmpYear);//上傳紀錄檔(目前最新一筆)
+                DataTable dt2 = this.TRD.GetCGSSLogDistinct(tmpconnectionText, tmpYear);//上傳紀錄檔(目前最新一筆)
 
                 //如果沒有指定送件編號則進行計算出需取消的件數
                 if (tmpLS_Cancellation == null)
@@ -556,24 +526,20 @@ namespace CGSSDataTransfer.Biz
                                 if (row["核准狀態"].ToString().Equals("不核准"))
                                 {
                                     //將回傳的物件轉成XML
-                                    string SendXMLString = "";
-                                    SendXMLString = tmpXD.TurnXMLString(appList).ToString();
+                                    string SendXMLString = tmpXD.TurnXMLString(appList);
 
-                                    string tmpUploadReply = "";
                                     //送出報關單資料到海關JAVA平台
-                                    tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, tmpAccessToken.AccessToken.ToString());
+                                    string tmpUploadReply = tmpCP.CGSSSendData(tmpCGSSParameter, SendXMLString, tmpAccessToken.AccessToken.ToString());
                                     //1. 是失敗訊息(集中送出或傳舊格式來文)
                                     if (tmpUploadReply.Contains("Message"))
                                     {
-                                        Response_errorStatus tmperrorxml = new Response_errorStatus();
-                                        tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
+                                        Response_errorStatus tmperrorxml = JsonConvert.DeserializeObject<Response_errorStatus>(tmpUploadReply);
                                         throw new Exception(tmperrorxml.Message);
                                     }
                                     else
                                     {
-                                        Response_Successful tmpOKxml = new Response_Successful();
                                         //JSON 序列化物件內容並且加以輸出
-                                        tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
+                                        Response_Successful tmpOKxml = JsonConvert.DeserializeObject<Response_Successful>(tmpUploadReply);
 
                                         //實得上傳成功，記入上傳紀錄檔
                                         System.Data.DataSet importDataset = new System.Data.DataSet();
@@ -631,8 +597,7 @@ namespace CGSSDataTransfer.Biz
             // Listing and searching use a different data-access class and take no connection
             // string.
             CGSSDataTransfer.DAT.CGSSDataTransferDAT02 service = new CGSSDataTransfer.DAT.CGSSDataTransferDAT02();
-            var result = service.GetCGSSLogDistinctALL(tmpYear);
-            return result;
+            return service.GetCGSSLogDistinctALL(tmpYear);
         }
 
         /// <summary>
@@ -644,8 +609,7 @@ namespace CGSSDataTransfer.Biz
         public DataTable GetCGSSLogDistinctBySearch(int tmpYear, Dictionary<string, string> pSearchValue = null)
         {
             CGSSDataTransfer.DAT.CGSSDataTransferDAT02 service = new CGSSDataTransfer.DAT.CGSSDataTransferDAT02();
-            var result = service.GetCGSSLogDistinctBySearch(tmpYear, pSearchValue);
-            return result;
+            return service.GetCGSSLogDistinctBySearch(tmpYear, pSearchValue);
         }
     }
 }

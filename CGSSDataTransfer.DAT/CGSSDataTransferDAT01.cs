@@ -33,9 +33,8 @@ namespace CGSSDataTransfer.DAT
             else
                 tmpsql = tmpsql.Replace("{@tmpYear}", "default");
             SqlConnection conn = new SqlConnection(tmpConnectionTxt);
-            SqlTransaction tran = null;
             conn.Open();
-            tran = conn.BeginTransaction();
+            SqlTransaction tran = conn.BeginTransaction();
             try
             {
                 DataTable tmpTable = getDatatable(tmpsql, ref conn, tran);
@@ -65,9 +64,8 @@ namespace CGSSDataTransfer.DAT
             else
                 tmpsql = tmpsql.Replace("{@tmpYear}", "default");
             SqlConnection conn = new SqlConnection(tmpConnectionTxt);
-            SqlTransaction tran = null;
             conn.Open();
-            tran = conn.BeginTransaction();
+            SqlTransaction tran = conn.BeginTransaction();
             try
             {
                 DataTable tmpTable = getDatatable(tmpsql, ref conn, tran);
@@ -98,9 +96,8 @@ namespace CGSSDataTransfer.DAT
             // filter is applied and the query text stays valid.
             tmpsql = tmpsql.Replace("{@where}", "--");
             SqlConnection conn = new SqlConnection(tmpConnectionTxt);
-            SqlTransaction tran = null;
             conn.Open();
-            tran = conn.BeginTransaction();
+            SqlTransaction tran = conn.BeginTransaction();
             try
             {
                 DataTable tmpTable = getDatatable(tmpsql, ref conn, tran);
@@ -126,9 +123,8 @@ namespace CGSSDataTransfer.DAT
             String tmpsql = " SELECT  * FROM CGSSParameter where Enable='1' ";
 
             SqlConnection conn = new SqlConnection(tmpConnectionTxt);
-            SqlTransaction tran = null;
             conn.Open();
-            tran = conn.BeginTransaction();
+            SqlTransaction tran = conn.BeginTransaction();
             try
             {
                 DataTable tmpTable = getDatatable(tmpsql, ref conn, tran);
@@ -153,9 +149,8 @@ namespace CGSSDataTransfer.DAT
             String tmpsql = " DECLARE @tmpexist int =0\r\nset\r\n @tmpexist = (\r\nselect count(*) as COUNT\r\nfrom sys.tables\r\nwhere name='CGSSNonUpload'\r\n);\r\nif(@tmpexist>0)\r\n SELECT  * FROM  CGSSNonUpload  where Enable=1 \r\n";
 
             SqlConnection conn = new SqlConnection(tmpConnectionTxt);
-            SqlTransaction tran = null;
             conn.Open();
-            tran = conn.BeginTransaction();
+            SqlTransaction tran = conn.BeginTransaction();
             try
             {
                 DataTable tmpTable = getDatatable(tmpsql, ref conn, tran);
@@ -185,9 +180,8 @@ namespace CGSSDataTransfer.DAT
             string tmpsql = " SELECT * from CGSSCustomIDModify";
 
             SqlConnection conn = new SqlConnection(tmpConnectionTxt);
-            SqlTransaction tran = null;
             conn.Open();
-            tran = conn.BeginTransaction();
+            SqlTransaction tran = conn.BeginTransaction();
             try
             {
                 DataTable tmpTable = getDatatable(tmpsql, ref conn, tran);
@@ -330,13 +324,11 @@ where  1= 1
                 {
                     if (tmpKey.Contains(dataCol.ColumnName))
                     {
-                        string tmpAfterReplace = "";
-
                         object tmpFilteredData = DoCleanInput(oneRow[dataCol]);
                         // Key and non-key columns share the same naming scheme of column, underscore
                         // and row counter, so each name is used once.
                         string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + "_" + tmpCounter.ToString());
-                        tmpAfterReplace = tmpWhereColumnString.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
+                        string tmpAfterReplace = tmpWhereColumnString.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
 
                         if (!oneRow[dataCol].Equals(DBNull.Value))
                             tmpParameter.Add(new SqlParameter(tmpThisParameterName, tmpFilteredData));
@@ -347,10 +339,9 @@ where  1= 1
                     }
                     else
                     {
-                        string tmpAfterReplace = "";
                         object tmpFilteredData = DoCleanInput(oneRow[dataCol]);
                         string tmpThisParameterName = tmpParameterName.Replace("{@paraname}", dataCol.ColumnName + "_" + tmpCounter.ToString());
-                        tmpAfterReplace = tmpSetColumnString.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
+                        string tmpAfterReplace = tmpSetColumnString.Replace("{@column}", dataCol.ColumnName).Replace("{@paraname}", tmpThisParameterName) + System.Environment.NewLine;
 
                         if (!oneRow[dataCol].Equals(DBNull.Value))
                             tmpParameter.Add(new SqlParameter(tmpThisParameterName, tmpFilteredData));
@@ -465,8 +456,7 @@ where  1= 1
                 myCommand.CommandType = CommandType.Text;
                 myCommand.Connection = myConnection;
                 myConnection.Open();
-                int resultlen = myCommand.ExecuteNonQuery();
-                return resultlen;
+                return myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -587,9 +577,7 @@ where  1= 1
         /// </summary>
         private static void WriteFile(string pContent)
         {
-            string tmpFile = ConfigurationManager.AppSettings["SQLLogFile"];
-
-            string sFilePath = tmpFile;
+            string sFilePath = ConfigurationManager.AppSettings["SQLLogFile"];
             if (!string.IsNullOrEmpty(sFilePath))
             {
                 if (File.Exists(sFilePath))

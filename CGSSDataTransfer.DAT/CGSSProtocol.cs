@@ -106,7 +106,6 @@ namespace CGSSDataTransfer.DAT
             url = url.Replace("{@tmpUrl}", baseUrl).Replace("{@Parameter1}", baseParameter1).Replace("{@Access_Token}", Uri.EscapeDataString(tmpAccessToken))
                                                    .Replace("{@Parameter2}", baseParameter2).Replace("{@UploadID}", tmpUploadID);
 
-            string retString = "";
             // Element 0 is the URL that was called and element 1 is the response body.
             string[] tmpRet = new string[2];
             tmpRet[0] = url;
@@ -115,16 +114,14 @@ namespace CGSSDataTransfer.DAT
             // the WebClient created here is set to UTF-8.
             if (tmpwc != null)
             {
-                retString = tmpwc.DownloadString(url);
-                tmpRet[1] = retString;
+                tmpRet[1] = tmpwc.DownloadString(url);
             }
             else
             {
                 using (WebClient tmpWebClient = new WebClient())
                 {
                     tmpWebClient.Encoding = Encoding.UTF8;
-                    retString = tmpWebClient.DownloadString(url);
-                    tmpRet[1] = retString;
+                    tmpRet[1] = tmpWebClient.DownloadString(url);
                 }
             }
             return  tmpRet;

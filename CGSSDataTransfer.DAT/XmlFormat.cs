@@ -25,8 +25,6 @@ namespace CGSSDataTransfer.DAT
             // ListOfApplication root element.
             YAXLib.YAXSerializer serializer = new YAXLib.YAXSerializer(tmpobj.GetType());
 
-            StringWriter sw = new StringWriter();
-
             MemoryStream ms = new MemoryStream();
             XmlWriterSettings settings = new XmlWriterSettings();
 
@@ -42,7 +40,7 @@ namespace CGSSDataTransfer.DAT
             // The list root is renamed to Import, and the ReplaceNull wrapper tags are removed so
             // that ExternalSubsidy and Payment items sit directly under Application; a null list
             // leaves an empty <ReplaceNull /> element, which is removed too.
-            return tmpXML.ToString().Replace("<ListOfApplication>", "<Import>").Replace("</ListOfApplication>", "</Import>").Replace("<ReplaceNull>", "").Replace("</ReplaceNull>", "").Replace("<ReplaceNull />", "")
+            return tmpXML.Replace("<ListOfApplication>", "<Import>").Replace("</ListOfApplication>", "</Import>").Replace("<ReplaceNull>", "").Replace("</ReplaceNull>", "").Replace("<ReplaceNull />", "")
                                              .Replace("<ListOfCancellation>", "<Import>").Replace("</ListOfCancellation>", "</Import>").Trim();
         }//public string TurnXMLString(object tmpobj)
         #endregion
@@ -83,7 +81,7 @@ namespace CGSSDataTransfer.DAT
 
             //6==
             ap.Budget_SelfProvided = StrFun.atoi(tmpRow["Budget_SelfProvided"]).ToString();
-            ap.Budget_Applied = StrFun.atoi(tmpRow["Budget_Applied"]).ToString(); ;
+            ap.Budget_Applied = StrFun.atoi(tmpRow["Budget_Applied"]).ToString();
 
             //7==
             if (tmpRow["ExternalSubsidy_UnitName_Amount"].ToString().Length > 0)
@@ -102,7 +100,7 @@ namespace CGSSDataTransfer.DAT
                     {
                         ExternalSubsidy tmpExternalSubsidy = new ExternalSubsidy();
                         string[] tmpFields = tmpEntries[i].Split(',');
-                        tmpExternalSubsidy.ExternalSubsidy_UnitName = tmpFields[0].ToString();
+                        tmpExternalSubsidy.ExternalSubsidy_UnitName = tmpFields[0];
                         // A piece without a comma throws IndexOutOfRange here.
                         tmpExternalSubsidy.ExternalSubsidy_Amount = StrFun.atoi(tmpFields[1]).ToString();
 
@@ -157,7 +155,7 @@ namespace CGSSDataTransfer.DAT
                         Payment tmpPayment = new Payment();
                         string[] tmpFields = tmpEntries[i].Split(',');
                         
-                        tmpPayment.Payment_Date = tmpFields[0].ToString().Replace("/", "-");
+                        tmpPayment.Payment_Date = tmpFields[0].Replace("/", "-");
                         tmpPayment.Payment_Name = tmpFields[1];
                         tmpPayment.Payment_Amount = StrFun.atoi(tmpFields[2]).ToString(); 
                         // Every payment uses the same source fund taken from the case row.

@@ -109,26 +109,23 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
         public void ReLoad(bool isResetIndex = false)
         {
             
-            int aItemsCount = 0;
             var tmpdt = new CGSSDataTransferBiz01().GetCGSSLogDistinctBySearch(Session["default_Year"].atoi(), SearchValue);
-            tmpLS_CGSSLogDistinctDTO = shareFunction01.DataToEntity.ToList<CGSSLogDistinctDTO>(tmpdt).ToList();
-
-            var tmpLS_DTO = tmpLS_CGSSLogDistinctDTO;
+            tmpLS_CGSSLogDistinctDTO = shareFunction01.DataToEntity.ToList<CGSSLogDistinctDTO>(tmpdt);
 
             var tmpValue = ddlSearchUpdateStatus.SelectedValue;
-            var tmpLS_DTO2 = new List<CGSSLogDistinctDTO>();
+            List<CGSSLogDistinctDTO> tmpLS_DTO;
             // Single-character values are treated as "all"; longer values are matched against
             // either the upload flag text or the reply status text.
             if (tmpValue.Length > 1)
             {
-                tmpLS_DTO2 = GVshowDataChange(tmpLS_DTO.ToList())
+                tmpLS_DTO = GVshowDataChange(tmpLS_CGSSLogDistinctDTO)
                      .Where(x => (x.GV_UploadStauus ?? "").Contains(ddlSearchUpdateStatus.SelectedValue) || (x.GV_ISUpload ?? "").Contains(ddlSearchUpdateStatus.SelectedValue)).ToList();
             }
             else
-                tmpLS_DTO2 = GVshowDataChange(tmpLS_DTO.ToList());
-            aItemsCount = tmpLS_DTO2.Count();
+                tmpLS_DTO = GVshowDataChange(tmpLS_CGSSLogDistinctDTO);
+            int aItemsCount = tmpLS_DTO.Count();
             // Zero-based paging: with PageSize 10 and PageIndex 2, rows 20 to 29 are shown.
-            var aPageData = tmpLS_DTO2.Skip(PageBar.PageIndex * PageBar.PageSize).Take(PageBar.PageSize).ToList();
+            var aPageData = tmpLS_DTO.Skip(PageBar.PageIndex * PageBar.PageSize).Take(PageBar.PageSize).ToList();
 
             ViewState["tmpLS_CGSSLogDistinctDTO"] = aPageData;
             PageBar.ItemsCount = aItemsCount;
@@ -136,8 +133,7 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
         public void BindGridData()
         {
             // Only the current page is kept in ViewState, so the list type must stay serializable.
-            var tmpLS_DTO5 = GVshowDataChange((List<CGSSLogDistinctDTO>)this.ViewState["tmpLS_CGSSLogDistinctDTO"]);
-            GridView1.DataSource = tmpLS_DTO5;
+            GridView1.DataSource = GVshowDataChange((List<CGSSLogDistinctDTO>)this.ViewState["tmpLS_CGSSLogDistinctDTO"]);
             GridView1.DataBind();
         }
         void BindPagination()
@@ -351,7 +347,6 @@ namespace CGSSDataTransfer.Web.FrmCGSSDataTransfer_CGSSDataTransfer
                 var t0 = Convert.ToDateTime(tmpDate);
 
                 DateTime t1;
-                t1 = DateTime.MinValue;               
                 DateTimeExt.IsValidDateTime(t0.ToTaiwanCalendar(), out t1);
                 string showString = (t1.Year - 1911) + "年" + t1.Month + "月" + t1.Day + "日";
                 return showString;
